@@ -39,6 +39,10 @@ namespace DorraTor.Models
         protected int ConnectionTimeout = 15;
         protected int SqlMajorVersion;
         public const int MajorVersionToUseCachedDMV = 15;
+        public const int OCF_SUCCESS = 0, OCF_FAILED = 1, OCF_RUNNING_PROMOTED = 8, OCF_FAILED_PROMOTED = 9;
+        public const byte AvailabilityModeASYNCHRONOUS_COMMIT = 0, AvailabilityModeSYNCHRONOUS_COMMIT = 1, AvailabilityModeCONFIGURATION_ONLY = 4;
+        public enum HealthState : long { NO_ACTION = DorraTorReturn.PromotionScoreShouldNotBePromoted, DB_OFFLINE = DorraTorReturn.PromotionScoreCanFailover, OK = DorraTorReturn.PromotionScoreCanBePromoted, BEST = DorraTorReturn.PromotionScoreCurrentMaster }
+        public enum HealthCheckLevel { SYSTEM = 5 }
 
         protected int DisablePrimaryOnQuorumTimeoutAfter = 60;
         protected uint ServerDiagnoseInterval = 30;
@@ -86,7 +90,7 @@ namespace DorraTor.Models
         /// <param name="logger"></param>
         /// <returns></returns>
         /// 
-        protected static (bool, uint, long, long) ParsedSequenceNumber(string sequencesNumbers, string masterName, ILogger logger)
+        protected static (bool successful, uint maxOrdinal, long maxValue, long maxvalue2) ParsedSequenceNumber(string sequencesNumbers, string masterName, ILogger logger)
         {
             // parse input as following
             // name="<name>" host="<host>" value="<sequence number>"
@@ -216,7 +220,7 @@ WHERE
         }
 
         // Get the availability mode of the local replica
-        protected (bool, Byte) GetAvailabilityMode()
+        protected (bool success, Byte availabilityMode) GetAvailabilityMode()
         {
             string queryCachedDMV = "select availability_mode from sys.dm_hadr_cached_replica_states where is_local = 1 and ag_name = N'" + EscapeName(Item.AgName, '\'') + "'";
             string queryLegacy = @"
@@ -234,7 +238,7 @@ WHERE
 
 
         // Get current configuration commit start time
-        protected (bool, DateTime) GetCurrentConfigurationCommitStartTime()
+        protected (bool succeeded, DateTime committ_at) GetCurrentConfigurationCommitStartTime()
         {
             var query = @"
 SELECT ars.current_configuration_commit_start_time_utc
@@ -356,21 +360,21 @@ SELECT ag.sequence_number FROM sys.availability_groups ag WHERE ag.name = N'" + 
         }
 
         // Check if database level failover is enabled
-        protected (bool, bool) GetDBFailoverMode()
+        protected (bool succeeded, bool ret) GetDBFailoverMode()
         {
             string query = "SELECT ag.db_failover FROM sys.availability_groups ag WHERE ag.name = N'" + EscapeName(Item.AgName, '\'') + "'";
             var result = sqlQuery.TryExecuteScalar<bool>(ConnectionString(), query, _dorraTorItem.ActionTimeout);
             return result;
         }
 
-        protected (bool, int) GetHealthCheckTimeoutInMS()
+        protected (bool succeeded, int ms) GetHealthCheckTimeoutInMS()
         {
             string query = "SELECT ag.health_check_timeout FROM sys.availability_groups ag WHERE ag.name = N'" + EscapeName(Item.AgName, '\'') + "'";
             var result = sqlQuery.TryExecuteScalar<int>(ConnectionString(), query, _dorraTorItem.ActionTimeout);
             return result;
         }
 
-        protected (bool, int) GetFailureConditionLevel()
+        protected (bool succeeded, int ms) GetFailureConditionLevel()
         {
             string query = "SELECT ag.failure_condition_level FROM sys.availability_groups ag WHERE ag.name = N'" + EscapeName(Item.AgName, '\'') + "'";
             var result = sqlQuery.TryExecuteScalar<int>(ConnectionString(), query, _dorraTorItem.ActionTimeout);
@@ -404,7 +408,7 @@ WHERE ag.name = N'" + EscapeName(Item.AgName, '\'') + "' AND ar.availability_mod
         /// Get number of connected commit replicas except current one
         /// </summary>
         /// <returns>true | false</returns>
-        protected (bool, int) GetNumRemoteSyncCommitAndConfigurationOnlyReplicas(bool isCurrentAsync = false)
+        protected (bool success, int self1) GetNumRemoteSyncCommitAndConfigurationOnlyReplicas(bool isCurrentAsync = false)
         {
             string query = @"
 SELECT COUNT(*) FROM 
@@ -463,7 +467,7 @@ WHERE ag.name = N'" + EscapeName(Item.AgName, '\'') + @"' and ars.is_local = 0 a
             return (bSuccess, numReplicas);
         }
 
-        protected (bool, int) GetAgDbNotOnlineCount()
+        protected (bool successful, int maxOrdinal) GetAgDbNotOnlineCount()
         {
             string queryCachedDMV = @"
 SELECT COUNT(*)
@@ -501,7 +505,7 @@ where ag.name = N'" + EscapeName(Item.AgName, '\'') + @"' and dbs.state <> 0 and
             return (numReplicas + 1) / 2;
         }
 
-        protected (bool, int) SetOrGetRequiredSynchronizedSecondariesToCommit(int requiredSyncSecondaryReplicaCount, bool fSet = true)
+        protected (bool succeeded, int self1) SetOrGetRequiredSynchronizedSecondariesToCommit(int requiredSyncSecondaryReplicaCount, bool fSet = true)
         {
             var numSecondaryToCommit = requiredSyncSecondaryReplicaCount;
 

@@ -337,7 +337,7 @@ public class DorraTorItemService : DorraTorLibrary
 
             // Wait for lease expiration.
             var timeNow = DateTime.UtcNow;
-            var targetTime = timeStarted.Add(TimeSpan.FromSeconds(Item.PrimaryWriteLeaseDuration));
+            var targetTime = timeStarted.Add(TimeSpan.FromSeconds(item.PrimaryWriteLeaseDuration));
             if (targetTime > timeNow)
             {
                 var sleepDuration = targetTime - timeNow;

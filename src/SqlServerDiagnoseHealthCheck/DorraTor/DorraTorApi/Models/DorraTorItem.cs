@@ -7,6 +7,7 @@ namespace DorraTorApi.Models
     public class DorraTorItem
     {
 
+        [Key]
         public string AgName { get; set; }
         public string ApplicationName { get; set; } = string.Empty;
 
