@@ -12,6 +12,18 @@ namespace SqlServerStandIn
         static readonly Regex SetNumber = new(@"^SET \((WRITE_LEASE_VALIDITY|REQUIRED_SYNCHRONIZED_SECONDARIES_TO_COMMIT) = (\d+)\)$", Options);
         static readonly Regex Diagnostics = new(@"^EXEC sp_server_diagnostics @repeat_interval = (\d+);?$", Options);
 
+        // The AG columns that the SELECTs read: their type and where the state holds them.
+        static readonly Dictionary<string, (SqlType type, Func<StandInState, object?> value)> Columns = new()
+        {
+            ["role"] = (SqlType.TinyInt, s => s.Role),
+            ["availability_mode"] = (SqlType.TinyInt, s => s.AvailabilityMode),
+            ["sequence_number"] = (SqlType.BigInt, s => s.SequenceNumber),
+            ["current_configuration_commit_start_time_utc"] = (SqlType.DateTime, s => s.ConfigurationCommitStartTime),
+            ["db_failover"] = (SqlType.Bit, s => s.DbFailover),
+            ["health_check_timeout"] = (SqlType.Int, s => s.HealthCheckTimeout),
+            ["failure_condition_level"] = (SqlType.Int, s => s.FailureConditionLevel),
+        };
+
         readonly StandInServer server;
         StandInState State => server.State;
 
@@ -142,26 +154,8 @@ namespace SqlServerStandIn
                     var replicas = rest.Contains("is_local = 0", StringComparison.OrdinalIgnoreCase) ? State.OtherReplicaModes : State.OtherReplicaModes.Append(State.AvailabilityMode);
                     reply.Scalar("", SqlType.Int, true, ours ? replicas.Count(modes.Contains) : 0);
                     break;
-                case "role":
-                    reply.Scalar(column, SqlType.TinyInt, ours, State.Role);
-                    break;
-                case "availability_mode":
-                    reply.Scalar(column, SqlType.TinyInt, ours, State.AvailabilityMode);
-                    break;
-                case "sequence_number":
-                    reply.Scalar(column, SqlType.BigInt, ours, State.SequenceNumber);
-                    break;
-                case "current_configuration_commit_start_time_utc":
-                    reply.Scalar(column, SqlType.DateTime, ours, State.ConfigurationCommitStartTime);
-                    break;
-                case "db_failover":
-                    reply.Scalar(column, SqlType.Bit, ours, State.DbFailover);
-                    break;
-                case "health_check_timeout":
-                    reply.Scalar(column, SqlType.Int, ours, State.HealthCheckTimeout);
-                    break;
-                case "failure_condition_level":
-                    reply.Scalar(column, SqlType.Int, ours, State.FailureConditionLevel);
+                case var _ when Columns.TryGetValue(column, out var read):
+                    reply.Scalar(column, read.type, ours, read.value(State));
                     break;
                 default:
                     reply.Error(207, $"Invalid column name '{column}'.", State.ServerName);
