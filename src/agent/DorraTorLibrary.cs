@@ -274,7 +274,7 @@ WHERE
             bool result = sqlQuery.TryExecuteNonQuery(ConnectionString(), query, _dorraTorItem.ActionTimeout);
             if (!result)
             {
-                return true;
+                return false;
             }
 
             result = WaitUntilRoleSatisfies(2);

@@ -223,6 +223,7 @@ namespace SqlServerStandIn
                                 server.Sql.Execute(statement, reply);
                                 break;
                             case 0x06:
+                                server.Print("attention");
                                 StopDiagnostics();
                                 reply.Done(TdsTokens.DoneAttention, 0);
                                 break;

@@ -81,7 +81,7 @@ namespace SqlServerStandIn
 
         void AlterAvailabilityGroup(string agName, string action, TdsTokens reply)
         {
-            if (!IsOurAg(agName))
+            if (!IsOurAg(agName) || !State.AlterPermission)
             {
                 reply.Error(15151, $"Cannot alter the availability group '{agName}', because it does not exist or you do not have permission.", State.ServerName);
                 return;

@@ -19,6 +19,8 @@ namespace SqlServerStandIn
         public long SequenceNumber { get; set; }
         public List<byte> OtherReplicaModes { get; set; } = new();
         public bool DbFailover { get; set; }
+        // Whether the login may ALTER the AG; without it every ALTER AVAILABILITY GROUP fails with 15151.
+        public bool AlterPermission { get; set; } = true;
         public int HealthCheckTimeout { get; set; } = 30000;
         public int FailureConditionLevel { get; set; } = 3;
         public int DatabasesNotOnline { get; set; }

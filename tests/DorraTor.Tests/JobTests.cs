@@ -27,6 +27,11 @@ public class JobTests
         Assert.Equal(HttpStatusCode.NotFound, (await node.Http.DeleteAsync("api/DorraTor/ag2")).StatusCode);
 
         Assert.Equal(8, (await node.Act("start")).OcfReturnCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await node.Http.DeleteAsync("api/DorraTor/ag1")).StatusCode);
+        Assert.Equal(0, node.State.Role);
+        node.State.Role = 1;
+        await node.Register();
+        Assert.Equal(8, (await node.Act("start")).OcfReturnCode);
         Assert.Equal(HttpStatusCode.NoContent, (await node.Http.DeleteAsync("api/DorraTor")).StatusCode);
         Assert.Equal(0, node.State.Role);
         Assert.Empty((await node.Http.GetFromJsonAsync<DorraTorItem[]>("api/DorraTor"))!);
@@ -56,15 +61,27 @@ public class JobTests
         Assert.Equal(2, node.State.Role);
         Assert.Equal(0, result.OcfReturnCode);
         Assert.Equal(42, result.SequenceNumber);
+
+        (node.State.Role, node.State.AlterPermission) = (0, false);
+        Assert.Equal(1, (await node.Act("start", "NODE2")).OcfReturnCode);
     }
 
     [Fact]
-    public async Task StopTakesAPrimaryOffline()
+    public async Task StopTakesAPrimaryOfflineAndEndsItsDiagnoseLoop()
     {
         using var node = new Node(s => s.Role = 1);
         await node.Register();
+        await node.Act("start");
         Assert.Equal(0, (await node.Act("stop")).OcfReturnCode);
         Assert.Equal(0, node.State.Role);
+
+        // Started again before the stopped loop reads its next result set: that loop still ends, with an attention.
+        await node.Act("start");
+        for (int i = 0; i < 40 && node.Printed("attention") == 0; i++)
+        {
+            await Task.Delay(250);
+        }
+        Assert.Equal(1, node.Printed("attention"));
     }
 
     [Fact]

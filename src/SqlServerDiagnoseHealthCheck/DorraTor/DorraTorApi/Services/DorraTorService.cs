@@ -61,7 +61,12 @@ namespace DorraTorApi.Services
 
         public bool Delete(string agName)
         {
-            return dorraTorServices.TryRemove(agName, out var temp);
+            if (!dorraTorServices.TryRemove(agName, out var temp))
+            {
+                return false;
+            }
+            temp.Stop(temp.Item);
+            return true;
         }
 
         public DorraTorReturn? Start(DorraTorItem item)

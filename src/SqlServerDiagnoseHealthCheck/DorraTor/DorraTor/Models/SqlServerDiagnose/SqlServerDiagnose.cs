@@ -41,7 +41,7 @@ namespace DorraTor.Models
         }
         internal SqlServerHealthState SqlServerHealthStateValue { get; private set; }
 
-        private bool fTerminating = false;
+        private CancellationTokenSource fTerminating = new CancellationTokenSource();
         private Thread? healthCheckThread;
         private bool refreshRequired = true;
         private string connectionString;
@@ -67,11 +67,12 @@ namespace DorraTor.Models
 
             if (healthCheckThread == null)
             {
-                fTerminating = false;
+                fTerminating = new CancellationTokenSource();
+                var terminating = fTerminating.Token;
                 IsHealthy = true;
                 healthCheckThread = new Thread(new ThreadStart(() =>
                 {
-                    ServerDiagnosesFunction();
+                    ServerDiagnosesFunction(terminating);
                 }));
                 healthCheckThread.Start();
             }
@@ -83,7 +84,7 @@ namespace DorraTor.Models
             if (healthCheckThread != null)
             {
                 logger.LogInformation($"SqlServerDiagnose::Stop: set fTerminating to true.");
-                fTerminating = true;
+                fTerminating.Cancel();
                 healthCheckThread = null;
             }
             return true;
@@ -140,9 +141,9 @@ namespace DorraTor.Models
             return (false, null);
         }
 
-        private void ServerDiagnosesFunction()
+        private void ServerDiagnosesFunction(CancellationToken fTerminating)
         {
-            while (!fTerminating)
+            while (!fTerminating.IsCancellationRequested)
             {
                 try
                 {
@@ -165,7 +166,7 @@ namespace DorraTor.Models
                                 {
                                     var hasData = reader != null;
                                     logger.LogInformation($"SqlServerDiagnose::ServerDiagnosesFunction: ExecuteReader on {commandText} is {hasData} ");
-                                    if (hasData && !fTerminating && reader != null)
+                                    if (hasData && !fTerminating.IsCancellationRequested && reader != null)
                                     {
                                         do
                                         {
@@ -177,7 +178,7 @@ namespace DorraTor.Models
                                             }
                                             if (hasData) hasData = reader.NextResult();
                                         }
-                                        while (hasData && !this.fTerminating && !refreshRequired);
+                                        while (hasData && !fTerminating.IsCancellationRequested && !refreshRequired);
 
                                     }
                                 }
@@ -200,7 +201,7 @@ namespace DorraTor.Models
                     sqlDbException.Message, sqlDbException.State, sqlDbException.Number, sqlDbException.LineNumber);
 
                     uint sleepSeconds = (uint)(intervalSeconds > 2 ? (int)(intervalSeconds / 2) : 1);
-                    if (!fTerminating)
+                    if (!fTerminating.IsCancellationRequested)
                     {
                         Thread.Sleep(TimeSpan.FromSeconds(sleepSeconds));
                     }
