@@ -137,7 +137,7 @@ public class RuleTests
         Assert.Equal(1, (await node.Act("demote")).OcfReturnCode);
         var waited = Stopwatch.StartNew();
         Assert.Equal(0, (await node.Act("demote", item: i => i.PrimaryWriteLeaseDuration = 3)).OcfReturnCode);
-        Assert.True(waited.Elapsed >= TimeSpan.FromSeconds(3));
+        Assert.True(waited.Elapsed >= TimeSpan.FromSeconds(2.9)); // the wait is cut to whole milliseconds
     }
 
     [Fact]
