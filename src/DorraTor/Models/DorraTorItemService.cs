@@ -139,20 +139,18 @@ public class DorraTorItemService : DorraTorLibrary
         }
         var sqlRetValue = GetSequenceNumber();
         success = sqlRetValue.Item1;
-        long operationIndex = 0;
-        operationIndex = sqlRetValue.Item2;
+        long sequenceNumber = 0;
+        sequenceNumber = sqlRetValue.Item2;
         if (!success)
         {
             logger.LogError($"Start({Item.AgName}): GetSequenceNumber return failed");
             return new DorraTorReturn { OcfReturnCode = OCF_FAILED };
         }
-        logger.LogInformation($"Start({Item.AgName}): GetSequenceNumber return {operationIndex:x}");
+        logger.LogInformation($"Start({Item.AgName}): GetSequenceNumber return {sequenceNumber:x}");
 
         var result2 = ParsedSequenceNumber(item.SequenceNumbers, null, logger);
         success = result2.successful;
-        var maxOrdinal = result2.maxOrdinal;
-        var maxValue = result2.maxValue;
-        var maxValue2 = result2.maxvalue2;
+        var maxSequenceNumber = result2.maxSequenceNumber;
 
         if (!success)
         {
@@ -163,10 +161,10 @@ public class DorraTorItemService : DorraTorLibrary
         DorraTorReturn? monitorReturn = MonitorInternal();
         if (monitorReturn != null)
         {
-            monitorReturn.SequenceNumber = operationIndex;
-            if (operationIndex < maxValue)
+            monitorReturn.SequenceNumber = sequenceNumber;
+            if (sequenceNumber < maxSequenceNumber)
             {
-                logger.LogError($"Start({Item.AgName}): sequenceNumber {operationIndex:x} < maxValue {maxValue:x}. promotionScoreShouldNotBePromoted is set");
+                logger.LogError($"Start({Item.AgName}): sequenceNumber {sequenceNumber:x} < maxValue {maxSequenceNumber:x}. promotionScoreShouldNotBePromoted is set");
                 monitorReturn.PromotionScore = (long)HealthState.NO_ACTION;
             }
 
@@ -237,16 +235,16 @@ public class DorraTorItemService : DorraTorLibrary
 
         var result2 = ParsedSequenceNumber(Item.SequenceNumbers, serverInstanceName, logger);
         success = result2.successful;
-        uint maxOrdinal = result2.maxOrdinal;
-        long maxValue = result2.maxValue;
-        long existed = result2.maxvalue2;
-        if (!success || existed < maxValue)
+        uint numSequenceNumbers = result2.numSequenceNumbers;
+        long maxSequenceNumber = result2.maxSequenceNumber;
+        long masterSequenceNumber = result2.masterSequenceNumber;
+        if (!success || masterSequenceNumber < maxSequenceNumber)
         {
-            logger.LogError($"Promote: ParsedSequenceNumber failed or primary {existed:x} is less than max {maxValue:x} on Item.SequenceNumbers, return failure");
+            logger.LogError($"Promote: ParsedSequenceNumber failed or primary {masterSequenceNumber:x} is less than max {maxSequenceNumber:x} on Item.SequenceNumbers, return failure");
             return new DorraTorReturn { OcfReturnCode = OCF_FAILED };
         }
 
-        if (existed == 0)
+        if (masterSequenceNumber == 0)
         {
             logger.LogError($"Promote: ParsedSequenceNumber on primary " + Item.CurrentMaster + "  is zero, failed");
             return new DorraTorReturn { OcfReturnCode = OCF_FAILED };
@@ -254,7 +252,7 @@ public class DorraTorItemService : DorraTorLibrary
 
         var result3 = GetNumRemoteSyncCommitAndConfigurationOnlyReplicas(availabilityMode == AvailabilityModeASYNCHRONOUS_COMMIT);
         success = result3.success;
-        var numRemoteSyncCommitAndConfigOnlyReplicas = result3.self1;
+        var numRemoteSyncCommitAndConfigOnlyReplicas = result3.numReplicas;
         if (!success)
         {
             logger.LogError("Promote: GetNumRemoteSyncCommitAndConfigurationOnlyReplicas return failed");
@@ -263,9 +261,9 @@ public class DorraTorItemService : DorraTorLibrary
         logger.LogInformation($"Promote: AG has {numRemoteSyncCommitAndConfigOnlyReplicas} SYNCHRONOUS_COMMIT or CONFIGURATION_ONLY replicas");
 
         int requiredSequenceCount = CalculateRequiredSynchronizedSecondariesToCommit(numRemoteSyncCommitAndConfigOnlyReplicas) + 1;
-        if (maxOrdinal < requiredSequenceCount)
+        if (numSequenceNumbers < requiredSequenceCount)
         {
-            logger.LogError($"Promote: existed {maxOrdinal} is less than requiredSequneceCount {requiredSequenceCount} return failed");
+            logger.LogError($"Promote: existed {numSequenceNumbers} is less than requiredSequneceCount {requiredSequenceCount} return failed");
             return new DorraTorReturn { OcfReturnCode = OCF_FAILED };
         }
 
@@ -299,7 +297,7 @@ public class DorraTorItemService : DorraTorLibrary
 
         var result4 = SetOrGetRequiredSynchronizedSecondariesToCommit(Item.RequiredSynchronizedSecondariesToCommit, true);
         success = result4.succeeded;
-        var requiredSyncSecondaryCommit = result4.self1;
+        var requiredSyncSecondaryCommit = result4.numSecondaryToCommit;
         if (!success)
         {
             logger.LogError("Promote: SetOrGetRequiredSynchronizedSecondariesToCommit failed");
@@ -394,7 +392,7 @@ public class DorraTorItemService : DorraTorLibrary
         {
             var result1 = SetOrGetRequiredSynchronizedSecondariesToCommit(Item.RequiredSynchronizedSecondariesToCommit, true);
             success = result1.succeeded;
-            var requiredSyncSecondaryCommit = result1.self1;
+            var requiredSyncSecondaryCommit = result1.numSecondaryToCommit;
             if (!success)
             {
                 logger.LogError($"PreStart: SetOrGetRequiredSynchronizedSecondariesToCommit( {Item.RequiredSynchronizedSecondariesToCommit} ) failed.");
@@ -405,16 +403,16 @@ public class DorraTorItemService : DorraTorLibrary
 
         var sqlRetValue = GetSequenceNumber();
         success = sqlRetValue.Item1;
-        long operationIndex = 0;
-        operationIndex = sqlRetValue.Item2;
+        long sequenceNumber = 0;
+        sequenceNumber = sqlRetValue.Item2;
 
         if (!success)
         {
             logger.LogError($"PreStart: GetSequenceNumber failed.");
             return new DorraTorReturn { OcfReturnCode = OCF_FAILED };
         }
-        logger.LogInformation($"PreStart({Item.AgName}): GetSequenceNumber return {operationIndex:x}");
-        return new DorraTorReturn { OcfReturnCode = OCF_SUCCESS, SequenceNumber = operationIndex };
+        logger.LogInformation($"PreStart({Item.AgName}): GetSequenceNumber return {sequenceNumber:x}");
+        return new DorraTorReturn { OcfReturnCode = OCF_SUCCESS, SequenceNumber = sequenceNumber };
     }
 
     public DorraTorReturn PostStop(DorraTorItem item)
@@ -429,7 +427,7 @@ public class DorraTorItemService : DorraTorLibrary
         {
             var result1 = SetOrGetRequiredSynchronizedSecondariesToCommit(Item.RequiredSynchronizedSecondariesToCommit, true);
             success = result1.succeeded;
-            int requiredSyncSecondaryCommit = result1.self1;
+            int requiredSyncSecondaryCommit = result1.numSecondaryToCommit;
             if (!success)
             {
                 logger.LogError($"PostStop: SetOrGetRequiredSynchronizedSecondariesToCommit( {Item.RequiredSynchronizedSecondariesToCommit} ) failed.");
@@ -459,14 +457,14 @@ public class DorraTorItemService : DorraTorLibrary
         }
 
         long ocfReturnValue = 0;
-        long operationIndex = 0;
+        long sequenceNumber = 0;
         if (availabilityMode == AvailabilityModeSYNCHRONOUS_COMMIT ||
             availabilityMode == AvailabilityModeCONFIGURATION_ONLY)
         {
 
             var sqlRetValue = GetSequenceNumber();
             success = sqlRetValue.Item1;
-            operationIndex = sqlRetValue.Item2;
+            sequenceNumber = sqlRetValue.Item2;
             if (!success)
             {
                 logger.LogError("PostPromote: GetSequenceNumber failed.");
@@ -474,8 +472,8 @@ public class DorraTorItemService : DorraTorLibrary
             }
         }
 
-        logger.LogInformation($"PrePromote({Item.AgName}): GetSequenceNumber return {operationIndex:x}");
-        return new DorraTorReturn { OcfReturnCode = ocfReturnValue, SequenceNumber = operationIndex };
+        logger.LogInformation($"PrePromote({Item.AgName}): GetSequenceNumber return {sequenceNumber:x}");
+        return new DorraTorReturn { OcfReturnCode = ocfReturnValue, SequenceNumber = sequenceNumber };
     }
 
     public DorraTorReturn PostPromote(DorraTorItem item)
@@ -490,7 +488,7 @@ public class DorraTorItemService : DorraTorLibrary
         {
             var result1 = SetOrGetRequiredSynchronizedSecondariesToCommit(Item.RequiredSynchronizedSecondariesToCommit, true);
             success = result1.succeeded;
-            int requiredSyncSecondaryCommit = result1.self1;
+            int requiredSyncSecondaryCommit = result1.numSecondaryToCommit;
             if (!success)
             {
                 logger.LogError($"PostPromote: SetOrGetRequiredSynchronizedSecondariesToCommit( {Item.RequiredSynchronizedSecondariesToCommit} ) failed.");
@@ -560,7 +558,7 @@ public class DorraTorItemService : DorraTorLibrary
 
         var faultConditionLevelResult = GetFailureConditionLevel();
         var faultConditionLevelGetSucceed = faultConditionLevelResult.succeeded;
-        var faultConditionLevel = faultConditionLevelResult.ms;
+        var faultConditionLevel = faultConditionLevelResult.level;
 
         if (faultConditionLevelGetSucceed && faultConditionLevel >= 1 && faultConditionLevel <= (int)HealthCheckLevel.SYSTEM)
         {
@@ -679,7 +677,7 @@ public class DorraTorItemService : DorraTorLibrary
 
         var lastConfigCommitTimeResult = GetCurrentConfigurationCommitStartTime();
         bool success = lastConfigCommitTimeResult.succeeded;
-        var committ_at = lastConfigCommitTimeResult.committ_at;
+        var commitStartTime = lastConfigCommitTimeResult.commitStartTime;
         if (!success)
         {
             logger.LogError("PrimaryMonitor: could not get last configuration commit time");
@@ -688,10 +686,9 @@ public class DorraTorItemService : DorraTorLibrary
         }
 
         // If there is any config commit in progress for more than the alotted time out, simulate demote (offline() to release the connecting nodes.
-        DateTime littWindow = committ_at;
-        if (littWindow < DateTime.UtcNow.Subtract(TimeSpan.FromSeconds(DisablePrimaryOnQuorumTimeoutAfter)))
+        if (commitStartTime < DateTime.UtcNow.Subtract(TimeSpan.FromSeconds(DisablePrimaryOnQuorumTimeoutAfter)))
         {
-            logger.LogError("PrimaryMonitor: There is a configuration commit in progress since " + committ_at.ToString() + ". Not renewing lease.");
+            logger.LogError("PrimaryMonitor: There is a configuration commit in progress since " + commitStartTime.ToString() + ". Not renewing lease.");
             success = OfflinePrimaryAndWait(true);
             if (!success)
             {
@@ -721,14 +718,14 @@ public class DorraTorItemService : DorraTorLibrary
 
         var result = GetDBFailoverMode();
         success = result.succeeded;
-        var fDbFailoverMode = result.ret;
+        var fDbFailoverMode = result.dbFailover;
         if (success && fDbFailoverMode)
         {
             logger.LogInformation("PrimaryMonitor: fDbFailoverMode is true.");
             var result2 = GetAgDbNotOnlineCount();
             success = result2.successful;
-            var ndMaxOnlineCount = result2.maxOrdinal;
-            if (success && ndMaxOnlineCount > 0)
+            var numDbNotOnline = result2.numDbNotOnline;
+            if (success && numDbNotOnline > 0)
             {
                 logger.LogWarning($"PrimaryMonitor: Some databases in ag {Item.AgName} is not online and fDbFailoverMode is true.");
                 returnValue.PromotionScore = (byte)HealthState.DB_OFFLINE;

@@ -90,7 +90,7 @@ namespace DorraTor.Models
         /// <param name="logger"></param>
         /// <returns></returns>
         /// 
-        protected static (bool successful, uint maxOrdinal, long maxValue, long maxvalue2) ParsedSequenceNumber(string sequencesNumbers, string masterName, ILogger logger)
+        protected static (bool successful, uint numSequenceNumbers, long maxSequenceNumber, long masterSequenceNumber) ParsedSequenceNumber(string sequencesNumbers, string masterName, ILogger logger)
         {
             // parse input as following
             // name="<name>" host="<host>" value="<sequence number>"
@@ -207,7 +207,7 @@ namespace DorraTor.Models
             var queryWithCachedDMV = @"
 select role from sys.dm_hadr_cached_replica_states where is_local = 1 and ag_name = N'" + EscapeName(Item.AgName, '\'') + "'";
 
-            var querLegacy = @"
+            var queryLegacy = @"
 SELECT ars.role
 FROM
 	sys.availability_groups ag
@@ -215,7 +215,7 @@ FROM
 WHERE
 	ag.name = N'" + EscapeName(Item.AgName, '\'') + "'";
 
-            var result = sqlQuery.TryExecuteScalar<Byte>(ConnectionString(), (SqlMajorVersion >= MajorVersionToUseCachedDMV ? queryWithCachedDMV : querLegacy), _dorraTorItem.ActionTimeout);
+            var result = sqlQuery.TryExecuteScalar<Byte>(ConnectionString(), (SqlMajorVersion >= MajorVersionToUseCachedDMV ? queryWithCachedDMV : queryLegacy), _dorraTorItem.ActionTimeout);
             return result;
         }
 
@@ -238,7 +238,7 @@ WHERE
 
 
         // Get current configuration commit start time
-        protected (bool succeeded, DateTime committ_at) GetCurrentConfigurationCommitStartTime()
+        protected (bool succeeded, DateTime commitStartTime) GetCurrentConfigurationCommitStartTime()
         {
             var query = @"
 SELECT ars.current_configuration_commit_start_time_utc
@@ -254,10 +254,10 @@ WHERE
                 configureTime = DateTime.MaxValue;
                 if (reader.Read())
                 {
-                    System.Data.SqlTypes.SqlDateTime strVal = reader.GetSqlDateTime(0);
-                    if (!strVal.IsNull)
+                    System.Data.SqlTypes.SqlDateTime startTime = reader.GetSqlDateTime(0);
+                    if (!startTime.IsNull)
                     {
-                        configureTime = strVal.Value;
+                        configureTime = startTime.Value;
                     }
                 }
             }, ref lastConfigureTime, _dorraTorItem.ActionTimeout);
@@ -346,8 +346,8 @@ SELECT ag.sequence_number FROM sys.availability_groups ag WHERE ag.name = N'" + 
                 return true;
             }
 
-            List<int> userErrorMessage = new List<int>() { 41122 };
-            var result = sqlQuery.TryExecuteNonQuery(ConnectionString(), fTest ? query_test: query, _dorraTorItem.ActionTimeout, null, null, userErrorMessage);
+            List<int> ignoreErrors = new List<int>() { 41122 };
+            var result = sqlQuery.TryExecuteNonQuery(ConnectionString(), fTest ? query_test: query, _dorraTorItem.ActionTimeout, null, null, ignoreErrors);
             if (result && !fTest)
             {
                 result = WaitUntilRoleSatisfies(1);
@@ -360,7 +360,7 @@ SELECT ag.sequence_number FROM sys.availability_groups ag WHERE ag.name = N'" + 
         }
 
         // Check if database level failover is enabled
-        protected (bool succeeded, bool ret) GetDBFailoverMode()
+        protected (bool succeeded, bool dbFailover) GetDBFailoverMode()
         {
             string query = "SELECT ag.db_failover FROM sys.availability_groups ag WHERE ag.name = N'" + EscapeName(Item.AgName, '\'') + "'";
             var result = sqlQuery.TryExecuteScalar<bool>(ConnectionString(), query, _dorraTorItem.ActionTimeout);
@@ -374,7 +374,7 @@ SELECT ag.sequence_number FROM sys.availability_groups ag WHERE ag.name = N'" + 
             return result;
         }
 
-        protected (bool succeeded, int ms) GetFailureConditionLevel()
+        protected (bool succeeded, int level) GetFailureConditionLevel()
         {
             string query = "SELECT ag.failure_condition_level FROM sys.availability_groups ag WHERE ag.name = N'" + EscapeName(Item.AgName, '\'') + "'";
             var result = sqlQuery.TryExecuteScalar<int>(ConnectionString(), query, _dorraTorItem.ActionTimeout);
@@ -385,9 +385,9 @@ SELECT ag.sequence_number FROM sys.availability_groups ag WHERE ag.name = N'" + 
         {
             var query = $"ALTER AVAILABILITY GROUP [{EscapeName(Item.AgName, ']')}] SET (WRITE_LEASE_VALIDITY = {primaryWriteLeaseDuration})";
 
-            List<int> userErrorMessage = new List<int>() { 47116, 47119 };
+            List<int> ignoreErrors = new List<int>() { 47116, 47119 };
 
-            return sqlQuery.TryExecuteNonQuery(ConnectionString(), query, _dorraTorItem.ActionTimeout, null, null, userErrorMessage);
+            return sqlQuery.TryExecuteNonQuery(ConnectionString(), query, _dorraTorItem.ActionTimeout, null, null, ignoreErrors);
         }
 
         protected (bool, int) GetNumSyncCommitReplicas()
@@ -408,7 +408,7 @@ WHERE ag.name = N'" + EscapeName(Item.AgName, '\'') + "' AND ar.availability_mod
         /// Get number of connected commit replicas except current one
         /// </summary>
         /// <returns>true | false</returns>
-        protected (bool success, int self1) GetNumRemoteSyncCommitAndConfigurationOnlyReplicas(bool isCurrentAsync = false)
+        protected (bool success, int numReplicas) GetNumRemoteSyncCommitAndConfigurationOnlyReplicas(bool isCurrentAsync = false)
         {
             string query = @"
 SELECT COUNT(*) FROM 
@@ -467,7 +467,7 @@ WHERE ag.name = N'" + EscapeName(Item.AgName, '\'') + @"' and ars.is_local = 0 a
             return (bSuccess, numReplicas);
         }
 
-        protected (bool successful, int maxOrdinal) GetAgDbNotOnlineCount()
+        protected (bool successful, int numDbNotOnline) GetAgDbNotOnlineCount()
         {
             string queryCachedDMV = @"
 SELECT COUNT(*)
@@ -505,7 +505,7 @@ where ag.name = N'" + EscapeName(Item.AgName, '\'') + @"' and dbs.state <> 0 and
             return (numReplicas + 1) / 2;
         }
 
-        protected (bool succeeded, int self1) SetOrGetRequiredSynchronizedSecondariesToCommit(int requiredSyncSecondaryReplicaCount, bool fSet = true)
+        protected (bool succeeded, int numSecondaryToCommit) SetOrGetRequiredSynchronizedSecondariesToCommit(int requiredSyncSecondaryReplicaCount, bool fSet = true)
         {
             var numSecondaryToCommit = requiredSyncSecondaryReplicaCount;
 
@@ -670,9 +670,9 @@ where ag.name = N'" + EscapeName(Item.AgName, '\'') + @"' and dbs.state <> 0 and
         {
             var query = $"ALTER AVAILABILITY GROUP [{DorraTorLibrary.EscapeName(AgName, ']')}] SET (WRITE_LEASE_VALIDITY = {primaryWriteLeaseDuration})";
 
-            List<int> userErrorMessage = new List<int>() { 47116, 47119 };
+            List<int> ignoreErrors = new List<int>() { 47116, 47119 };
 
-            return this.SqlQuery.TryExecuteNonQuery(ConnectionString, query, this.leaseUpdateIntervalSeconds, null, null, userErrorMessage);
+            return this.SqlQuery.TryExecuteNonQuery(ConnectionString, query, this.leaseUpdateIntervalSeconds, null, null, ignoreErrors);
         }
     }
 }

@@ -41,7 +41,7 @@ namespace DorraTor.Models
         }
         internal SqlServerHealthState SqlServerHealthStateValue { get; private set; }
 
-        private CancellationTokenSource fTerminating = new CancellationTokenSource();
+        private CancellationTokenSource terminatingSource = new CancellationTokenSource();
         private Thread? healthCheckThread;
         private bool refreshRequired = true;
         private string connectionString;
@@ -67,8 +67,8 @@ namespace DorraTor.Models
 
             if (healthCheckThread == null)
             {
-                fTerminating = new CancellationTokenSource();
-                var terminating = fTerminating.Token;
+                terminatingSource = new CancellationTokenSource();
+                var terminating = terminatingSource.Token;
                 IsHealthy = true;
                 healthCheckThread = new Thread(new ThreadStart(() =>
                 {
@@ -83,8 +83,8 @@ namespace DorraTor.Models
             logger.LogInformation($"SqlServerDiagnose::Stop");
             if (healthCheckThread != null)
             {
-                logger.LogInformation($"SqlServerDiagnose::Stop: set fTerminating to true.");
-                fTerminating.Cancel();
+                logger.LogInformation($"SqlServerDiagnose::Stop: cancel terminatingSource.");
+                terminatingSource.Cancel();
                 healthCheckThread = null;
             }
             return true;
@@ -141,32 +141,32 @@ namespace DorraTor.Models
             return (false, null);
         }
 
-        private void ServerDiagnosesFunction(CancellationToken fTerminating)
+        private void ServerDiagnosesFunction(CancellationToken terminating)
         {
-            while (!fTerminating.IsCancellationRequested)
+            while (!terminating.IsCancellationRequested)
             {
                 try
                 {
                     using (var conn = sqlQuery.ResolveDbConnection(connectionString, resetConnection: false))
                     {
-                        uint intervalSeconds2, queryTimeout2;
+                        uint currentIntervalSeconds, currentQueryTimeout;
                         lock (this)
                         {
-                            intervalSeconds2 = intervalSeconds;
-                            queryTimeout2 = queryTimeout;
+                            currentIntervalSeconds = intervalSeconds;
+                            currentQueryTimeout = queryTimeout;
                             this.refreshRequired = false;
                         }
-                        var commandText = $"EXEC sp_server_diagnostics @repeat_interval = {intervalSeconds2};";
+                        var commandText = $"EXEC sp_server_diagnostics @repeat_interval = {currentIntervalSeconds};";
                         try
                         {
                             using (SqlCommand command = new SqlCommand(commandText, conn))
                             {
-                                command.CommandTimeout = (int)queryTimeout2;
+                                command.CommandTimeout = (int)currentQueryTimeout;
                                 using (SqlDataReader reader = command.ExecuteReader())
                                 {
                                     var hasData = reader != null;
                                     logger.LogInformation($"SqlServerDiagnose::ServerDiagnosesFunction: ExecuteReader on {commandText} is {hasData} ");
-                                    if (hasData && !fTerminating.IsCancellationRequested && reader != null)
+                                    if (hasData && !terminating.IsCancellationRequested && reader != null)
                                     {
                                         do
                                         {
@@ -178,7 +178,7 @@ namespace DorraTor.Models
                                             }
                                             if (hasData) hasData = reader.NextResult();
                                         }
-                                        while (hasData && !fTerminating.IsCancellationRequested && !refreshRequired);
+                                        while (hasData && !terminating.IsCancellationRequested && !refreshRequired);
 
                                     }
                                 }
@@ -201,7 +201,7 @@ namespace DorraTor.Models
                     sqlDbException.Message, sqlDbException.State, sqlDbException.Number, sqlDbException.LineNumber);
 
                     uint sleepSeconds = (uint)(intervalSeconds > 2 ? (int)(intervalSeconds / 2) : 1);
-                    if (!fTerminating.IsCancellationRequested)
+                    if (!terminating.IsCancellationRequested)
                     {
                         Thread.Sleep(TimeSpan.FromSeconds(sleepSeconds));
                     }

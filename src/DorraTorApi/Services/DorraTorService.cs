@@ -26,9 +26,9 @@ namespace DorraTorApi.Services
         public IEnumerable<DorraTorItem> GetAll()
         {
             var localList = new List<DorraTorItem>();
-            foreach (var item in dorraTorServices.Values)
+            foreach (var dorraTor in dorraTorServices.Values)
             {
-                localList.Add(item.Item);
+                localList.Add(dorraTor.Item);
             }
             return localList;
         }
@@ -37,18 +37,18 @@ namespace DorraTorApi.Services
         {
 
             logger.LogInformation("DorraTorService::DeleteAll invoked");
-            foreach (DorraTorItemService item in dorraTorServices.Values)
+            foreach (DorraTorItemService dorraTor in dorraTorServices.Values)
             {
-                item.Stop(item.Item);
+                dorraTor.Stop(dorraTor.Item);
             }
             dorraTorServices.Clear();
         }
 
         public DorraTorItem? GetById(string agName)
         {
-            if (dorraTorServices.TryGetValue(agName, out var value))
+            if (dorraTorServices.TryGetValue(agName, out var dorraTor))
             {
-                return value.Item;
+                return dorraTor.Item;
             }
             return null;
         }
@@ -61,11 +61,11 @@ namespace DorraTorApi.Services
 
         public bool Delete(string agName)
         {
-            if (!dorraTorServices.TryRemove(agName, out var temp))
+            if (!dorraTorServices.TryRemove(agName, out var dorraTor))
             {
                 return false;
             }
-            temp.Stop(temp.Item);
+            dorraTor.Stop(dorraTor.Item);
             return true;
         }
 
