@@ -69,18 +69,14 @@ public class DorraTorItemService : DorraTorLibrary
 
     private bool ActionInit(string actionName, DorraTorItem item)
     {
-        var result = GetServerInstanceName();
-        bool success = result.Item1;
-        serverInstanceName = result.Item2;
+        (bool success, serverInstanceName) = GetServerInstanceName();
         if (!success)
         {
             logger.LogWarning("DorraTorItemService:" + actionName + " GetServerInstanceName is not succeeded.");
             serverInstanceName = string.Empty;
         }
 
-        var sqlRetValue = GetProductMajorVersion();
-        success = sqlRetValue.Item1;
-        SqlMajorVersion = sqlRetValue.Item2;
+        (success, SqlMajorVersion) = GetProductMajorVersion();
         if (!success)
         {
             logger.LogError("DorraTorItemService:" + actionName + " GetProductMajorVersion is not succeeded.");
@@ -90,9 +86,7 @@ public class DorraTorItemService : DorraTorLibrary
         logger.LogInformation("DorraTorItemService:actionInit(" + actionName + "): item : " + GetPropertiesAsString(item));
         _dorraTorItem = item;
 
-        var sqlRetValue2 = GetRole();
-        success = sqlRetValue2.Item1;
-        role = sqlRetValue2.Item2;
+        (success, role) = GetRole();
 
         if (!success)
         {
@@ -137,10 +131,7 @@ public class DorraTorItemService : DorraTorLibrary
                 }
                 break;
         }
-        var sqlRetValue = GetSequenceNumber();
-        success = sqlRetValue.Item1;
-        long sequenceNumber = 0;
-        sequenceNumber = sqlRetValue.Item2;
+        (success, long sequenceNumber) = GetSequenceNumber();
         if (!success)
         {
             logger.LogError($"Start({Item.AgName}): GetSequenceNumber return failed");
@@ -148,9 +139,7 @@ public class DorraTorItemService : DorraTorLibrary
         }
         logger.LogInformation($"Start({Item.AgName}): GetSequenceNumber return {sequenceNumber:x}");
 
-        var result2 = ParsedSequenceNumber(item.SequenceNumbers, null, logger);
-        success = result2.successful;
-        var maxSequenceNumber = result2.maxSequenceNumber;
+        (success, _, var maxSequenceNumber, _) = ParsedSequenceNumber(item.SequenceNumbers, null, logger);
 
         if (!success)
         {
@@ -209,15 +198,10 @@ public class DorraTorItemService : DorraTorLibrary
 
         if (role == (byte)RolePRIMARY)
         {
-            DorraTorReturn returnValue = new DorraTorReturn();
-            returnValue.OcfReturnCode = OCF_SUCCESS;
-
-            return returnValue;
+            return new DorraTorReturn { OcfReturnCode = OCF_SUCCESS };
         }
 
-        var result = GetAvailabilityMode();
-        success = result.success;
-        var availabilityMode = result.availabilityMode;
+        (success, var availabilityMode) = GetAvailabilityMode();
         if (!success)
         {
             logger.LogError($"Promote: GetAvailabilityMode either return failed");
@@ -233,11 +217,7 @@ public class DorraTorItemService : DorraTorLibrary
 
         // check the param of item: SequenceNumbers
 
-        var result2 = ParsedSequenceNumber(Item.SequenceNumbers, serverInstanceName, logger);
-        success = result2.successful;
-        uint numSequenceNumbers = result2.numSequenceNumbers;
-        long maxSequenceNumber = result2.maxSequenceNumber;
-        long masterSequenceNumber = result2.masterSequenceNumber;
+        (success, uint numSequenceNumbers, long maxSequenceNumber, long masterSequenceNumber) = ParsedSequenceNumber(Item.SequenceNumbers, serverInstanceName, logger);
         if (!success || masterSequenceNumber < maxSequenceNumber)
         {
             logger.LogError($"Promote: ParsedSequenceNumber failed or primary {masterSequenceNumber:x} is less than max {maxSequenceNumber:x} on Item.SequenceNumbers, return failure");
@@ -250,9 +230,7 @@ public class DorraTorItemService : DorraTorLibrary
             return new DorraTorReturn { OcfReturnCode = OCF_FAILED };
         }
 
-        var result3 = GetNumRemoteSyncCommitAndConfigurationOnlyReplicas(availabilityMode == AvailabilityModeASYNCHRONOUS_COMMIT);
-        success = result3.success;
-        var numRemoteSyncCommitAndConfigOnlyReplicas = result3.numReplicas;
+        (success, var numRemoteSyncCommitAndConfigOnlyReplicas) = GetNumRemoteSyncCommitAndConfigurationOnlyReplicas(availabilityMode == AvailabilityModeASYNCHRONOUS_COMMIT);
         if (!success)
         {
             logger.LogError("Promote: GetNumRemoteSyncCommitAndConfigurationOnlyReplicas return failed");
@@ -295,9 +273,7 @@ public class DorraTorItemService : DorraTorLibrary
 
         lastLeaseUpdate = DateTime.UtcNow;
 
-        var result4 = SetOrGetRequiredSynchronizedSecondariesToCommit(Item.RequiredSynchronizedSecondariesToCommit, true);
-        success = result4.succeeded;
-        var requiredSyncSecondaryCommit = result4.numSecondaryToCommit;
+        (success, var requiredSyncSecondaryCommit) = SetOrGetRequiredSynchronizedSecondariesToCommit(Item.RequiredSynchronizedSecondariesToCommit, true);
         if (!success)
         {
             logger.LogError("Promote: SetOrGetRequiredSynchronizedSecondariesToCommit failed");
@@ -305,13 +281,13 @@ public class DorraTorItemService : DorraTorLibrary
         }
         logger.LogError($"Promote: SetOrGetRequiredSynchronizedSecondariesToCommit set to {requiredSyncSecondaryCommit}");
 
-        var returnValue2 = MonitorInternal();
-        if (returnValue2 != null && returnValue2.OcfReturnCode == OCF_RUNNING_PROMOTED)
+        var returnValue = MonitorInternal();
+        if (returnValue != null && returnValue.OcfReturnCode == OCF_RUNNING_PROMOTED)
         {
-            returnValue2.OcfReturnCode = OCF_SUCCESS;
+            returnValue.OcfReturnCode = OCF_SUCCESS;
         }
 
-        return returnValue2;
+        return returnValue;
     }
 
     public DorraTorReturn Demote(DorraTorItem item)
@@ -390,9 +366,7 @@ public class DorraTorItemService : DorraTorLibrary
 
         if (role == (byte)RolePRIMARY)
         {
-            var result1 = SetOrGetRequiredSynchronizedSecondariesToCommit(Item.RequiredSynchronizedSecondariesToCommit, true);
-            success = result1.succeeded;
-            var requiredSyncSecondaryCommit = result1.numSecondaryToCommit;
+            (success, var requiredSyncSecondaryCommit) = SetOrGetRequiredSynchronizedSecondariesToCommit(Item.RequiredSynchronizedSecondariesToCommit, true);
             if (!success)
             {
                 logger.LogError($"PreStart: SetOrGetRequiredSynchronizedSecondariesToCommit( {Item.RequiredSynchronizedSecondariesToCommit} ) failed.");
@@ -401,10 +375,7 @@ public class DorraTorItemService : DorraTorLibrary
             logger.LogInformation($"PreStart: SetOrGetRequiredSynchronizedSecondariesToCommit set to {requiredSyncSecondaryCommit}.");
         }
 
-        var sqlRetValue = GetSequenceNumber();
-        success = sqlRetValue.Item1;
-        long sequenceNumber = 0;
-        sequenceNumber = sqlRetValue.Item2;
+        (success, long sequenceNumber) = GetSequenceNumber();
 
         if (!success)
         {
@@ -425,9 +396,7 @@ public class DorraTorItemService : DorraTorLibrary
 
         if (role == (byte)RolePRIMARY)
         {
-            var result1 = SetOrGetRequiredSynchronizedSecondariesToCommit(Item.RequiredSynchronizedSecondariesToCommit, true);
-            success = result1.succeeded;
-            int requiredSyncSecondaryCommit = result1.numSecondaryToCommit;
+            (success, int requiredSyncSecondaryCommit) = SetOrGetRequiredSynchronizedSecondariesToCommit(Item.RequiredSynchronizedSecondariesToCommit, true);
             if (!success)
             {
                 logger.LogError($"PostStop: SetOrGetRequiredSynchronizedSecondariesToCommit( {Item.RequiredSynchronizedSecondariesToCommit} ) failed.");
@@ -447,24 +416,19 @@ public class DorraTorItemService : DorraTorLibrary
             return new DorraTorReturn { OcfReturnCode = OCF_FAILED };
         }
 
-        var result = GetAvailabilityMode();
-        success = result.success;
-        var availabilityMode = result.availabilityMode;
+        (success, var availabilityMode) = GetAvailabilityMode();
         if (!success)
         {
             logger.LogError("PostPromote: GetAvailabilityMode failed.");
             return new DorraTorReturn { OcfReturnCode = OCF_FAILED };
         }
 
-        long ocfReturnValue = 0;
         long sequenceNumber = 0;
         if (availabilityMode == AvailabilityModeSYNCHRONOUS_COMMIT ||
             availabilityMode == AvailabilityModeCONFIGURATION_ONLY)
         {
 
-            var sqlRetValue = GetSequenceNumber();
-            success = sqlRetValue.Item1;
-            sequenceNumber = sqlRetValue.Item2;
+            (success, sequenceNumber) = GetSequenceNumber();
             if (!success)
             {
                 logger.LogError("PostPromote: GetSequenceNumber failed.");
@@ -473,7 +437,7 @@ public class DorraTorItemService : DorraTorLibrary
         }
 
         logger.LogInformation($"PrePromote({Item.AgName}): GetSequenceNumber return {sequenceNumber:x}");
-        return new DorraTorReturn { OcfReturnCode = ocfReturnValue, SequenceNumber = sequenceNumber };
+        return new DorraTorReturn { OcfReturnCode = OCF_SUCCESS, SequenceNumber = sequenceNumber };
     }
 
     public DorraTorReturn PostPromote(DorraTorItem item)
@@ -486,9 +450,7 @@ public class DorraTorItemService : DorraTorLibrary
 
         if (role == (byte)RolePRIMARY)
         {
-            var result1 = SetOrGetRequiredSynchronizedSecondariesToCommit(Item.RequiredSynchronizedSecondariesToCommit, true);
-            success = result1.succeeded;
-            int requiredSyncSecondaryCommit = result1.numSecondaryToCommit;
+            (success, int requiredSyncSecondaryCommit) = SetOrGetRequiredSynchronizedSecondariesToCommit(Item.RequiredSynchronizedSecondariesToCommit, true);
             if (!success)
             {
                 logger.LogError($"PostPromote: SetOrGetRequiredSynchronizedSecondariesToCommit( {Item.RequiredSynchronizedSecondariesToCommit} ) failed.");
@@ -546,9 +508,7 @@ public class DorraTorItemService : DorraTorLibrary
         uint faultCondition = ServerFailureConditionLevel;
 
         // Get the SQLServer health check timeout
-        var timeoutResult = GetHealthCheckTimeoutInMS();
-        var healthCheckTimeoutSucceeds = timeoutResult.succeeded;
-        int healthCheckTimeOut = timeoutResult.ms;
+        var (healthCheckTimeoutSucceeds, healthCheckTimeOut) = GetHealthCheckTimeoutInMS();
 
         if (healthCheckTimeoutSucceeds && healthCheckTimeOut >= 10 * 1000)
         {
@@ -556,9 +516,7 @@ public class DorraTorItemService : DorraTorLibrary
             logger.LogInformation($"MonitorInternal: Update diagnose interval from ag configure timeout {serverDiagnoseInterval}");
         }
 
-        var faultConditionLevelResult = GetFailureConditionLevel();
-        var faultConditionLevelGetSucceed = faultConditionLevelResult.succeeded;
-        var faultConditionLevel = faultConditionLevelResult.level;
+        var (faultConditionLevelGetSucceed, faultConditionLevel) = GetFailureConditionLevel();
 
         if (faultConditionLevelGetSucceed && faultConditionLevel >= 1 && faultConditionLevel <= (int)HealthCheckLevel.SYSTEM)
         {
@@ -583,8 +541,7 @@ public class DorraTorItemService : DorraTorLibrary
 
             logger.LogInformation("NoMaster - time now: " + DateTime.UtcNow.ToString("yyyyMMddHHmmss") + " \n");
             var monitorReturn = new DorraTorReturn { OcfReturnCode = OCF_RUNNING_PROMOTED };
-            var expiryTime = DateTime.UtcNow;
-            expiryTime = expiryTime.AddMilliseconds(Item.PrimaryWriteLeaseDuration * 1000);
+            var expiryTime = DateTime.UtcNow.AddMilliseconds(Item.PrimaryWriteLeaseDuration * 1000);
             monitorReturn.LeaseExpiry = expiryTime.ToString("yyyyMMddHHmmss");
             return monitorReturn;
         }
@@ -626,9 +583,7 @@ public class DorraTorItemService : DorraTorLibrary
         }
 
 
-        var result = GetAvailabilityMode();
-        bool success = result.success;
-        var availabilityMode = result.availabilityMode;
+        var (success, availabilityMode) = GetAvailabilityMode();
         if (!success)
         {
             logger.LogError("MonitorInternal: Could not query availability mode");
@@ -675,9 +630,7 @@ public class DorraTorItemService : DorraTorLibrary
     {
         DorraTorReturn returnValue = new DorraTorReturn();
 
-        var lastConfigCommitTimeResult = GetCurrentConfigurationCommitStartTime();
-        bool success = lastConfigCommitTimeResult.succeeded;
-        var commitStartTime = lastConfigCommitTimeResult.commitStartTime;
+        var (success, commitStartTime) = GetCurrentConfigurationCommitStartTime();
         if (!success)
         {
             logger.LogError("PrimaryMonitor: could not get last configuration commit time");
@@ -703,8 +656,7 @@ public class DorraTorItemService : DorraTorLibrary
             return returnValue;
         }
 
-        var leaseExpiryTime = DateTime.UtcNow;
-        leaseExpiryTime = leaseExpiryTime.AddMilliseconds(Item.PrimaryWriteLeaseDuration * 1000);
+        var leaseExpiryTime = DateTime.UtcNow.AddMilliseconds(Item.PrimaryWriteLeaseDuration * 1000);
         returnValue.LeaseExpiry = leaseExpiryTime.ToString("yyyyMMddHHmmss");
 
         if (!_sqlServerDiagnose.IsHealthy)
@@ -716,15 +668,11 @@ public class DorraTorItemService : DorraTorLibrary
         returnValue.PromotionScore = (byte)HealthState.BEST;
         returnValue.OcfReturnCode = OCF_RUNNING_PROMOTED;
 
-        var result = GetDBFailoverMode();
-        success = result.succeeded;
-        var fDbFailoverMode = result.dbFailover;
+        (success, var fDbFailoverMode) = GetDBFailoverMode();
         if (success && fDbFailoverMode)
         {
             logger.LogInformation("PrimaryMonitor: fDbFailoverMode is true.");
-            var result2 = GetAgDbNotOnlineCount();
-            success = result2.successful;
-            var numDbNotOnline = result2.numDbNotOnline;
+            (success, var numDbNotOnline) = GetAgDbNotOnlineCount();
             if (success && numDbNotOnline > 0)
             {
                 logger.LogWarning($"PrimaryMonitor: Some databases in ag {Item.AgName} is not online and fDbFailoverMode is true.");
@@ -766,8 +714,7 @@ public class DorraTorItemService : DorraTorLibrary
         string strPropValList = "";
         foreach (System.Reflection.PropertyInfo propInfo in propertiesInfos)
         {
-            object propValue;
-            propValue = propInfo.GetValue(obj, null) ?? "null";
+            object propValue = propInfo.GetValue(obj, null) ?? "null";
             strPropValList = strPropValList + propInfo.Name + ":" + propValue + ", ";
         }
 

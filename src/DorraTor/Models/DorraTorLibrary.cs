@@ -97,7 +97,6 @@ namespace DorraTor.Models
             logger.LogInformation("ParsedSequenceNumber: input: " + sequencesNumbers + " ");
             const string pattern = "^name=\"[^\"]+\" host=\"([^\"]+)\" value=\"(\\d+)\"$";
             var regex = new Regex(pattern);
-            var lines = sequencesNumbers.Split("\n");
             const long invalidSequenceNumber = 0;
             long maxSequenceNumber = invalidSequenceNumber;
             long masterSequenceNumber = invalidSequenceNumber;
@@ -146,7 +145,6 @@ namespace DorraTor.Models
             logger.LogInformation("FindPrimaryCandidate: input: " + sequencesNumbers + " ");
             const string pattern = "^name=\"[^\"]+\" host=\"([^\"]+)\" value=\"(\\d+)\"$";
             var regex = new Regex(pattern);
-            var lines = sequencesNumbers.Split("\n");
             foreach (var line in sequencesNumbers.Split("\n"))
             {
                 var match = regex.Match(line);
@@ -270,7 +268,6 @@ WHERE
 
             var query = "ALTER AVAILABILITY GROUP [" + EscapeName(Item.AgName, ']') + "] SET (ROLE = SECONDARY)";
 
-            List<int> userErrorMessage = new List<int>();
             bool result = sqlQuery.TryExecuteNonQuery(ConnectionString(), query, _dorraTorItem.ActionTimeout);
             if (!result)
             {
@@ -288,18 +285,16 @@ WHERE
 
         bool WaitUntilRoleSatisfies(Byte desiredRole)
         {
-            Byte actualRole = 0;
             DateTime timeoutDateTime = DateTime.UtcNow.Add(TimeSpan.FromSeconds(_dorraTorItem.ActionTimeout));
             for (DateTime now = DateTime.UtcNow; now < timeoutDateTime; now = DateTime.UtcNow)
             {
                 var (success, role) = GetRole();
-                actualRole = role;
                 if (success == false)
                 {
                     return false;
                 }
 
-                if (actualRole == desiredRole)
+                if (role == desiredRole)
                 {
                     return true;
                 }
