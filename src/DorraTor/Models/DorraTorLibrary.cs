@@ -274,7 +274,7 @@ WHERE
                 return false;
             }
 
-            result = WaitUntilRoleSatisfies(2);
+            result = WaitUntilRoleSatisfies((byte)ReplicaRole.RoleSECONDARY);
             if (!result)
             {
                 logger.LogError("SetRoleToSecondaryAndWait->WaitUntilRoleSatisfies return failed.");
@@ -322,7 +322,7 @@ SELECT ag.sequence_number FROM sys.availability_groups ag WHERE ag.name = N'" + 
             bool result = sqlQuery.TryExecuteNonQuery(ConnectionString(), query, _dorraTorItem.ActionTimeout);
             if (result && fNeedWait)
             {
-                result = WaitUntilRoleSatisfies(0);
+                result = WaitUntilRoleSatisfies((byte)ReplicaRole.RoleRESOLVING);
                 if (!result)
                 {
                     logger.LogError("OfflinePrimaryAndWait->WaitUntilRoleSatisfies return failed.");
@@ -345,7 +345,7 @@ SELECT ag.sequence_number FROM sys.availability_groups ag WHERE ag.name = N'" + 
             var result = sqlQuery.TryExecuteNonQuery(ConnectionString(), fTest ? query_test: query, _dorraTorItem.ActionTimeout, null, null, ignoreErrors);
             if (result && !fTest)
             {
-                result = WaitUntilRoleSatisfies(1);
+                result = WaitUntilRoleSatisfies((byte)ReplicaRole.RolePRIMARY);
                 if (!result)
                 {
                     logger.LogError("Failover->WaitUntilRoleSatisfies return failed.");
@@ -619,7 +619,7 @@ where ag.name = N'" + EscapeName(Item.AgName, '\'') + @"' and dbs.state <> 0 and
                     this.leaseUpdateIntervalSeconds = leaseUpdateIntervalSecondsMax;
                     this.role = role;
 
-                    if (role == 1 /* Available::LocalReplicaRole.Primary*/)
+                    if (role == (byte)ReplicaRole.RolePRIMARY)
                     {
                         UpdateExternalLease(this.leaseSeconds);
                     }
@@ -641,7 +641,7 @@ where ag.name = N'" + EscapeName(Item.AgName, '\'') + @"' and dbs.state <> 0 and
                 {
                     DateTime timerNow = DateTime.UtcNow;
 
-                    if (role == 1 /*LocalReplicaRole.Primary*/)
+                    if (role == (byte)ReplicaRole.RolePRIMARY)
                     {
                         Logger.LogInformation($"SqlServerAgLease::RenewPrimaryLease: UpdateExternalLease to {this.leaseSeconds} seconds.");
                         var result = this.UpdateExternalLease(this.leaseSeconds);

@@ -200,7 +200,7 @@ namespace DorraTor.Models
                     logger.LogError("SqlServerDiagnose::ServerDiagnosesFunction: reader.NextResult: sql exception message {0}, state: {1},  Number: {2}, LineNumber{3}",
                     sqlDbException.Message, sqlDbException.State, sqlDbException.Number, sqlDbException.LineNumber);
 
-                    uint sleepSeconds = (uint)(intervalSeconds > 2 ? (int)(intervalSeconds / 2) : 1);
+                    uint sleepSeconds = intervalSeconds > 2 ? intervalSeconds / 2 : 1;
                     if (!terminating.IsCancellationRequested)
                     {
                         Thread.Sleep(TimeSpan.FromSeconds(sleepSeconds));
@@ -266,7 +266,7 @@ namespace DorraTor.Models
                 localState = SqlServerHealthState.AnyQualifiedError;
             }
             this.SqlServerHealthStateValue = localState;
-            if ( (uint)localState <= ServerFailureConditionLevel && localState != 0)
+            if ( (uint)localState <= ServerFailureConditionLevel && localState != SqlServerHealthState.NoFailover)
             {
                 logger.LogError("SqlServerDiagnose::DiagnoseSqlServer reporting error. because {0} <= {1}", localState, ServerFailureConditionLevel);
                 IsHealthy = false;
