@@ -279,7 +279,7 @@ public class DorraTorItemService : DorraTorLibrary
             logger.LogError("Promote: SetOrGetRequiredSynchronizedSecondariesToCommit failed");
             return new DorraTorReturn { OcfReturnCode = OCF_FAILED };
         }
-        logger.LogError($"Promote: SetOrGetRequiredSynchronizedSecondariesToCommit set to {requiredSyncSecondaryCommit}");
+        logger.LogInformation($"Promote: SetOrGetRequiredSynchronizedSecondariesToCommit set to {requiredSyncSecondaryCommit}");
 
         var returnValue = MonitorInternal();
         if (returnValue != null && returnValue.OcfReturnCode == OCF_RUNNING_PROMOTED)
