@@ -5,7 +5,6 @@ namespace DorraTor.Data
     using DorraTor.Interfaces;
     using System;
     using System.Collections.Generic;
-    using System.Data.Common;
     public class SQLQuery : ISQLQuery
     {
         private ILogger logger;

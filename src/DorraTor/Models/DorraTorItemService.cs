@@ -1,17 +1,9 @@
-using Microsoft.Extensions.Caching.Memory;
-using Microsoft.Data.SqlClient;
 using static DorraTorApi.Models.ReplicaRole;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Configuration;
 using DorraTorApi.Models;
 using DorraTor.Interfaces;
 using System;
-using System.Collections.Concurrent;
-using System.Data;
-using System.Security.Principal;
-using System.Runtime.Versioning;
-using System.Net.NetworkInformation;
-using System.Threading.Channels;
 
 namespace DorraTor.Models;
 public class DorraTorItemService : DorraTorLibrary

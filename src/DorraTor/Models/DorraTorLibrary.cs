@@ -1,4 +1,3 @@
-using Azure.Core;
 using DorraTor.Interfaces;
 using DorraTorApi.Models;
 using Microsoft.Data.SqlClient;
@@ -6,11 +5,8 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
-using System.ComponentModel.DataAnnotations;
 using System.IO;
 using System.Linq;
-using System.Reflection.Emit;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using System.Threading;
 
